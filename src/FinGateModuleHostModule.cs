@@ -217,6 +217,7 @@ public class FinGateModuleHostModule : AbpModule
         await WarnUnlessRedisIsolatedAsync(context.ServiceProvider);
         await context.ServiceProvider.GetRequiredService<ModuleHostInstanceRegistration>().HeartbeatAsync();
         await context.AddBackgroundWorkerAsync<ModuleHostHeartbeatWorker>();
+        await context.AddBackgroundWorkerAsync<CoreJwksRefreshWorker>();
     }
 
     /// <summary>
