@@ -49,7 +49,10 @@ public sealed class ModuleTokenAuthenticationHandler : AuthenticationHandler<Aut
         if (!header.StartsWith("Bearer ", StringComparison.Ordinal)) return AuthenticateResult.NoResult();
         var raw = header["Bearer ".Length..].Trim();
         if (!Tokens.CanReadToken(raw)) return AuthenticateResult.Fail("Malformed module token.");
-        var unvalidated = Tokens.ReadJsonWebToken(raw);
+        // CanReadToken checks the shape alone; segments that do not decode throw here.
+        JsonWebToken unvalidated;
+        try { unvalidated = Tokens.ReadJsonWebToken(raw); }
+        catch (ArgumentException) { return AuthenticateResult.Fail("Malformed module token."); }
         SecurityKey? key = null;
         // A token without a kid never reaches validation: key stays null and the request fails as
         // an unknown key.

@@ -142,7 +142,6 @@ namespace Volo.Abp.EntityFrameworkCore.Modeling
                 b.ToTable("AbpBackgroundJobs");
                 b.Property(x => x.JobName).IsRequired().HasMaxLength(128);
                 b.Property(x => x.JobArgs).IsRequired();
-                b.HasIndex(x => new { x.IsAbandoned, x.NextTryTime });
             });
 
         public static void ConfigureEventOutbox(this ModelBuilder builder) =>
@@ -150,7 +149,6 @@ namespace Volo.Abp.EntityFrameworkCore.Modeling
             {
                 b.ToTable("AbpEventOutbox");
                 b.Property(x => x.EventName).IsRequired().HasMaxLength(256);
-                b.HasIndex(x => x.CreationTime);
             });
 
         public static void ConfigureEventInbox(this ModelBuilder builder) =>
@@ -159,8 +157,6 @@ namespace Volo.Abp.EntityFrameworkCore.Modeling
                 b.ToTable("AbpEventInbox");
                 b.Property(x => x.MessageId).IsRequired().HasMaxLength(128);
                 b.Property(x => x.EventName).IsRequired().HasMaxLength(256);
-                b.HasIndex(x => new { x.Processed, x.CreationTime });
-                b.HasIndex(x => x.MessageId);
             });
     }
 }
