@@ -23,7 +23,7 @@ public sealed class Host(Core core, params (string Key, string? Value)[] setting
 {
     public const string Tenant = "7d6c1c1e-2222-4a4a-9a9a-0123456789ab";
     public const string Admin = "3f6c1c1e-1111-4a4a-9a9a-0123456789ab";
-    public static readonly string Bucket = "example-" + Guid.NewGuid().ToString("N")[..12];
+    public string Bucket { get; } = "example-" + Guid.NewGuid().ToString("N")[..12];
     public ConcurrentQueue<string> Logs { get; } = new();
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
@@ -32,6 +32,7 @@ public sealed class Host(Core core, params (string Key, string? Value)[] setting
         builder.UseSetting("ModuleHost:CoreUrl", core.Url);
         builder.UseSetting("ModuleHost:JwksMinimumRefreshInterval", "00:00:01");
         builder.UseSetting("ModuleHost:Files:Bucket", Bucket);
+        builder.UseSetting("ModuleHost:Files:CreateBucket", "true");
         foreach (var (key, value) in settings) builder.UseSetting(key, value);
         builder.ConfigureLogging(logging => logging.AddProvider(new Sink(Logs)));
         builder.ConfigureServices(services => services.AddControllers().AddApplicationPart(typeof(Host).Assembly));
