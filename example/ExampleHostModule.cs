@@ -38,7 +38,7 @@ public class ExampleApprovalService : IExampleApprovalService, ITransientDepende
 [Route("api/example")]
 public class ExampleController(ICurrentTenant tenant, IFeatureChecker features) : ControllerBase
 {
-    [HttpGet("me"), Authorize, ModuleExposure("admin", "integration")]
+    [HttpGet("me"), Authorize, ModuleExposure("admin", "integration", "session")]
     public async Task<object> MeAsync() => new
     {
         tenantId = tenant.Id,

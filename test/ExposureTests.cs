@@ -12,18 +12,11 @@ namespace Welrivel.Fingate.ModuleHost.Tests;
 
 public class ExposureTests(Fixture fixture) : IClassFixture<Fixture>
 {
-    private Task<string> TokenAsync(string subType, params (string Key, object Value)[] more)
-    {
-        var claims = new Dictionary<string, object> { ["aud"] = "fingate-module:Example", ["sub"] = Host.Admin, ["sub_type"] = subType, ["tid"] = Host.Tenant, ["perms"] = Array.Empty<string>() };
-        foreach (var (key, value) in more) claims[key] = value;
-        return fixture.Core.TokenAsync(claims);
-    }
-
     [Fact]
     public async Task Endpoints_answer_404_to_unexposed_subject_types_and_let_other_requests_through()
     {
-        Assert.Equal(HttpStatusCode.NotFound, (await fixture.Host.As(await TokenAsync("integration")).PostAsync("api/example/approve", null)).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await fixture.Host.As(await TokenAsync("admin")).GetAsync("health/live")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await fixture.Host.As(await fixture.Core.TokenAsync("integration")).PostAsync("api/example/approve", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await fixture.Host.As(await fixture.Core.TokenAsync("admin")).GetAsync("health/live")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await fixture.Host.As(null).GetAsync("health/live")).StatusCode);
     }
 
@@ -33,13 +26,13 @@ public class ExposureTests(Fixture fixture) : IClassFixture<Fixture>
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         foreach (var stepUp in new[] { new[] { ("step_up_acr", (object)"mfa"), ("step_up_max_age", 300) }, [("step_up_acr", "mfa"), ("step_up_max_age", 10), ("step_up_until", now + 60)] })
         {
-            Assert.Equal(HttpStatusCode.OK, (await fixture.Host.As(await TokenAsync("admin", stepUp)).PostAsync("api/example/approve", null)).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await fixture.Host.As(await fixture.Core.TokenAsync("admin", stepUp)).PostAsync("api/example/approve", null)).StatusCode);
         }
 
         foreach (var stepUp in new[] { [], new[] { ("step_up_acr", (object)"otp"), ("step_up_max_age", 300) },
                      [("step_up_acr", "mfa"), ("step_up_max_age", 301)], [("step_up_acr", "mfa"), ("step_up_max_age", 10), ("step_up_until", now - 1)] })
         {
-            var response = await fixture.Host.As(await TokenAsync("admin", stepUp)).PostAsync("api/example/approve", null);
+            var response = await fixture.Host.As(await fixture.Core.TokenAsync("admin", stepUp)).PostAsync("api/example/approve", null);
             Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
             Assert.Equal("FinGate:StepUpRequired", (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetProperty("code").GetString());
         }

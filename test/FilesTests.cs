@@ -14,11 +14,6 @@ public class FilesTests(Fixture fixture) : IClassFixture<Fixture>
 {
     private const string TenantB = "9e6c1c1e-3333-4a4a-9a9a-0123456789ab";
 
-    private Task<string> TokenAsync(string tenant, string subType = "admin") => fixture.Core.TokenAsync(new
-    {
-        aud = "fingate-module:Example", sub = subType == "admin" ? Host.Admin : "core", sub_type = subType, tid = tenant, perms = Array.Empty<string>()
-    });
-
     private static Task<bool> BucketExistsAsync(Host host)
     {
         var store = host.Services.GetRequiredService<ModuleHostFileStore>();
@@ -28,18 +23,18 @@ public class FilesTests(Fixture fixture) : IClassFixture<Fixture>
     [Fact]
     public async Task A_file_comes_back_for_its_tenant_alone_from_under_its_prefix()
     {
-        var a = fixture.Host.As(await TokenAsync(Host.Tenant));
+        var a = fixture.Host.As(await fixture.Core.TokenAsync("admin"));
         Assert.Equal(HttpStatusCode.NoContent, (await a.PutAsync("api/example/files/notes%2Fa.txt", new StringContent("hello"))).StatusCode);
         Assert.Equal("hello", await a.GetStringAsync("api/example/files/notes%2Fa.txt"));
         var store = fixture.Host.Services.GetRequiredService<ModuleHostFileStore>();
         await store.Client.StatObjectAsync(new StatObjectArgs().WithBucket(fixture.Host.Bucket).WithObject($"tenants/{Host.Tenant}/default/notes/a.txt"));
-        Assert.Equal(HttpStatusCode.NotFound, (await fixture.Host.As(await TokenAsync(TenantB)).GetAsync("api/example/files/notes%2Fa.txt")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await fixture.Host.As(await fixture.Core.TokenAsync("admin", ("tid", TenantB))).GetAsync("api/example/files/notes%2Fa.txt")).StatusCode);
     }
 
     [Fact]
     public async Task Invalid_names_answer_400_with_the_validation_message()
     {
-        var a = fixture.Host.As(await TokenAsync(Host.Tenant));
+        var a = fixture.Host.As(await fixture.Core.TokenAsync("admin"));
         foreach (var name in new[] { "..%2Fx", "a%2F%2Fb", "a%5Cb", "a%01b", Uri.EscapeDataString(new string('é', 451)) })
         {
             var response = await a.PutAsync("api/example/files/" + name, new StringContent("x"));
@@ -63,7 +58,7 @@ public class FilesTests(Fixture fixture) : IClassFixture<Fixture>
                 .WithStreamData(new MemoryStream([1])).WithObjectSize(1))));
         }
 
-        var purged = await fixture.Host.As(await TokenAsync(Host.Tenant, "system"))
+        var purged = await fixture.Host.As(await fixture.Core.TokenAsync("system"))
             .DeleteFromJsonAsync<JsonElement>($"api/example/tenants/{Host.Tenant}/files");
         Assert.True(purged.GetProperty("deleted").GetInt64() >= 1001);
         var left = new List<string>();
@@ -81,7 +76,7 @@ public class FilesTests(Fixture fixture) : IClassFixture<Fixture>
 
         await using var on = new Host(fixture.Core, ("ModuleHost:Files:Bucket", off.Bucket));
         Assert.Equal("Healthy", (await on.ReadyAsync()).GetProperty("checks").GetProperty("Files").GetString());
-        await on.As(await TokenAsync(Host.Tenant)).PutAsync("api/example/files/a", new StringContent("x"));
+        await on.As(await fixture.Core.TokenAsync("admin")).PutAsync("api/example/files/a", new StringContent("x"));
         Assert.True(await BucketExistsAsync(on));
     }
 

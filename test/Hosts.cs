@@ -98,13 +98,19 @@ public sealed class Core : IAsyncDisposable
         await StartAsync();
     }
 
-    public async Task<string> TokenAsync(object claims) =>
-        await (await new HttpClient().PostAsJsonAsync(Url + "/tokens", claims)).Content.ReadAsStringAsync();
-
-    public Task<string> AdminAsync(params string[] perms) => TokenAsync(new
+    /// <summary>An admin's claims for module Example in <see cref="Host.Tenant"/>, with <paramref name="more"/> set over them.</summary>
+    public static Dictionary<string, object> Claims(string subType, params (string Key, object Value)[] more)
     {
-        aud = "fingate-module:Example", sub = Host.Admin, sub_type = "admin", tid = Host.Tenant, perms
-    });
+        var claims = new Dictionary<string, object>
+        {
+            ["aud"] = "fingate-module:Example", ["sub"] = Host.Admin, ["sub_type"] = subType, ["tid"] = Host.Tenant, ["perms"] = Array.Empty<string>()
+        };
+        foreach (var (key, value) in more) claims[key] = value;
+        return claims;
+    }
+
+    public async Task<string> TokenAsync(string subType, params (string Key, object Value)[] more) =>
+        await (await new HttpClient().PostAsJsonAsync(Url + "/tokens", Claims(subType, more))).Content.ReadAsStringAsync();
 
     public async ValueTask DisposeAsync()
     {

@@ -20,16 +20,6 @@ public class TokenTests(Fixture fixture) : IClassFixture<Fixture>
     private static readonly FinGateModuleDescriptor Example = new("Example", new Version(1, 0), true);
     private static long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
-    private static Dictionary<string, object> Claims(string subType, params (string Key, object Value)[] more)
-    {
-        var claims = new Dictionary<string, object>
-        {
-            ["aud"] = "fingate-module:Example", ["sub"] = Host.Admin, ["sub_type"] = subType, ["tid"] = Host.Tenant, ["perms"] = Array.Empty<string>()
-        };
-        foreach (var (key, value) in more) claims[key] = value;
-        return claims;
-    }
-
     private async Task<HttpStatusCode> StatusAsync(string? token, string path = "api/example/me", HttpMethod? method = null) =>
         (await fixture.Host.As(token).SendAsync(new HttpRequestMessage(method ?? HttpMethod.Get, path))).StatusCode;
 
@@ -38,7 +28,7 @@ public class TokenTests(Fixture fixture) : IClassFixture<Fixture>
     {
         foreach (var subType in new[] { "admin", "integration" })
         {
-            var me = await fixture.Host.As(await fixture.Core.TokenAsync(Claims(subType))).GetFromJsonAsync<JsonElement>("api/example/me");
+            var me = await fixture.Host.As(await fixture.Core.TokenAsync(subType)).GetFromJsonAsync<JsonElement>("api/example/me");
             Assert.Equal(Host.Tenant, me.GetProperty("tenantId").GetString());
             Assert.Equal(subType, me.GetProperty("subjectType").GetString());
             Assert.True(me.GetProperty("exampleEnabled").GetBoolean());
@@ -53,7 +43,7 @@ public class TokenTests(Fixture fixture) : IClassFixture<Fixture>
         var foreignKey = new ECDsaSecurityKey(ECDsa.Create(ECCurve.NamedCurves.nistP256)) { KeyId = "unknown" };
         var hmac = new SymmetricSecurityKey(RandomNumberGenerator.GetBytes(32)) { KeyId = kid };
         string Forge(SecurityKey key, string algorithm) => new JsonWebTokenHandler().CreateToken(
-            JsonSerializer.Serialize(Claims("admin", ("iss", "fingate-core"), ("exp", Now + 300))), new SigningCredentials(key, algorithm));
+            JsonSerializer.Serialize(Core.Claims("admin", ("iss", "fingate-core"), ("exp", Now + 300))), new SigningCredentials(key, algorithm));
 
         Assert.Equal(HttpStatusCode.Unauthorized, await StatusAsync(null));
         foreach (var token in new[]
@@ -61,10 +51,10 @@ public class TokenTests(Fixture fixture) : IClassFixture<Fixture>
             "not.a.token",
             Forge(foreignKey, SecurityAlgorithms.EcdsaSha256),
             Forge(hmac, SecurityAlgorithms.HmacSha256),
-            await fixture.Core.TokenAsync(Claims("admin", ("aud", "fingate-module:Other"))),
-            await fixture.Core.TokenAsync(Claims("admin", ("lifetime", -120))),
-            await fixture.Core.TokenAsync(Claims("admin", ("iss", "someone-else"))),
-            await fixture.Core.TokenAsync(Claims("admin", ("perms", new[] { "Other.Read" }))),
+            await fixture.Core.TokenAsync("admin", ("aud", "fingate-module:Other")),
+            await fixture.Core.TokenAsync("admin", ("lifetime", -120)),
+            await fixture.Core.TokenAsync("admin", ("iss", "someone-else")),
+            await fixture.Core.TokenAsync("admin", ("perms", new[] { "Other.Read" })),
         })
         {
             Assert.Equal(HttpStatusCode.Unauthorized, await StatusAsync(token));
@@ -75,12 +65,12 @@ public class TokenTests(Fixture fixture) : IClassFixture<Fixture>
     public async Task A_new_Core_key_is_fetched_for_its_unknown_kid_but_never_sooner_than_the_floor()
     {
         await fixture.Core.RestartAsync();
-        var token = await fixture.Core.AdminAsync();
+        var token = await fixture.Core.TokenAsync("admin");
         await Task.Delay(1100);
         Assert.Equal(HttpStatusCode.OK, await StatusAsync(token));
 
         var fetches = fixture.Core.JwksFetches;
-        var unknown = new JsonWebTokenHandler().CreateToken(JsonSerializer.Serialize(Claims("admin")),
+        var unknown = new JsonWebTokenHandler().CreateToken(JsonSerializer.Serialize(Core.Claims("admin")),
             new SigningCredentials(new ECDsaSecurityKey(ECDsa.Create(ECCurve.NamedCurves.nistP256)) { KeyId = "unknown" }, SecurityAlgorithms.EcdsaSha256));
         for (var i = 0; i < 3; i++) Assert.Equal(HttpStatusCode.Unauthorized, await StatusAsync(unknown));
         Assert.True(fixture.Core.JwksFetches - fetches <= 1);
@@ -89,28 +79,26 @@ public class TokenTests(Fixture fixture) : IClassFixture<Fixture>
     [Fact]
     public async Task Permissions_and_the_system_policy_decide_read_and_purge()
     {
-        var reader = await fixture.Core.AdminAsync("Example.Read");
-        var system = await fixture.Core.TokenAsync(Claims("system", ("sub", "core")));
+        var reader = await fixture.Core.TokenAsync("admin", ("perms", new[] { "Example.Read" }));
+        var system = await fixture.Core.TokenAsync("system", ("sub", "core"));
         var purge = $"api/example/tenants/{Host.Tenant}/files";
         Assert.Equal(HttpStatusCode.OK, await StatusAsync(reader, "api/example/read"));
-        Assert.Equal(HttpStatusCode.Forbidden, await StatusAsync(await fixture.Core.AdminAsync(), "api/example/read"));
+        Assert.Equal(HttpStatusCode.Forbidden, await StatusAsync(await fixture.Core.TokenAsync("admin"), "api/example/read"));
         Assert.Equal(HttpStatusCode.OK, await StatusAsync(system, purge, HttpMethod.Delete));
-        Assert.Equal(HttpStatusCode.Forbidden, await StatusAsync(await fixture.Core.AdminAsync(), purge, HttpMethod.Delete));
+        Assert.Equal(HttpStatusCode.Forbidden, await StatusAsync(await fixture.Core.TokenAsync("admin"), purge, HttpMethod.Delete));
     }
 
     [Fact]
     public async Task Session_tokens_need_empty_perms_and_a_live_session()
     {
         (string, object)[] session = [("session_version", 1), ("session_scope", "pay"), ("session_jti", "j1"), ("session_exp", Now + 60)];
-        Assert.Equal(HttpStatusCode.NotFound, await StatusAsync(await fixture.Core.TokenAsync(Claims("session", session))));
-        Assert.Equal(HttpStatusCode.Unauthorized, await StatusAsync(await fixture.Core.TokenAsync(
-            Claims("session", [.. session, ("perms", new[] { "Example.Read" })]))));
-        Assert.Equal(HttpStatusCode.Unauthorized, await StatusAsync(await fixture.Core.TokenAsync(
-            Claims("session", [.. session, ("session_exp", Now - 1)]))));
+        Assert.Equal(HttpStatusCode.OK, await StatusAsync(await fixture.Core.TokenAsync("session", session)));
+        Assert.Equal(HttpStatusCode.Unauthorized, await StatusAsync(await fixture.Core.TokenAsync("session", [.. session, ("perms", new[] { "Example.Read" })])));
+        Assert.Equal(HttpStatusCode.Unauthorized, await StatusAsync(await fixture.Core.TokenAsync("session", [.. session, ("session_exp", Now - 1)])));
     }
 
     private static ClaimsPrincipal? Map(string subType, params (string, object)[] more) => ModuleTokenAuthenticationHandler.Map(
-        new JsonWebToken(new JsonWebTokenHandler().CreateToken(JsonSerializer.Serialize(Claims(subType, more)))), Example);
+        new JsonWebToken(new JsonWebTokenHandler().CreateToken(JsonSerializer.Serialize(Core.Claims(subType, more)))), Example);
 
     [Fact]
     public void Claim_mapping_admits_each_subject_type_only_in_its_form()
@@ -123,7 +111,7 @@ public class TokenTests(Fixture fixture) : IClassFixture<Fixture>
         Assert.Null(Map("robot"));
         Assert.Null(Map("admin", ("tid", Guid.Empty.ToString())));
         Assert.Null(ModuleTokenAuthenticationHandler.Map(new JsonWebToken(new JsonWebTokenHandler().CreateToken(
-            JsonSerializer.Serialize(Claims("session", ("session_version", 1), ("session_scope", "s"), ("session_jti", "j"), ("session_exp", Now + 60))))),
+            JsonSerializer.Serialize(Core.Claims("session", ("session_version", 1), ("session_scope", "s"), ("session_jti", "j"), ("session_exp", Now + 60))))),
             Example with { HasSessionApi = false }));
         Assert.Equal("1", Map("session", ("session_version", 1), ("session_scope", "s"), ("session_jti", "j"), ("session_exp", Now + 60))!
             .FindFirst("fingate.session_version")?.Value);
