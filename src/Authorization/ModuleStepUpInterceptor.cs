@@ -37,16 +37,16 @@ public sealed class ModuleStepUpInterceptor(ICurrentPrincipalAccessor principal)
     public override async Task InterceptAsync(IAbpMethodInvocation invocation)
     {
         var required = invocation.Method.GetCustomAttribute<RequiresStepUpAttribute>(true)
-            ?? invocation.TargetObject.GetType().GetCustomAttribute<RequiresStepUpAttribute>(true);
+            ?? invocation.TargetObject?.GetType().GetCustomAttribute<RequiresStepUpAttribute>(true);
         if (required is not null && !IsSteppedUp(required)) throw new BusinessException(StepUpRequired);
         await invocation.ProceedAsync();
     }
 
     private bool IsSteppedUp(RequiresStepUpAttribute required)
     {
-        var user = principal.Principal;
-        var until = user?.FindFirst(ModuleTokenClaimTypes.StepUpUntil)?.Value;
-        return user?.FindFirst(ModuleTokenClaimTypes.StepUpLevel)?.Value == required.Level
+        if (principal.Principal is not { } user) return false;
+        var until = user.FindFirst(ModuleTokenClaimTypes.StepUpUntil)?.Value;
+        return user.FindFirst(ModuleTokenClaimTypes.StepUpLevel)?.Value == required.Level
             && long.TryParse(user.FindFirst(ModuleTokenClaimTypes.StepUpMaxAge)?.Value, NumberStyles.None, CultureInfo.InvariantCulture, out var maxAge)
             && maxAge <= required.MaxAgeSeconds
             && (until is null || long.TryParse(until, NumberStyles.None, CultureInfo.InvariantCulture, out var expires)

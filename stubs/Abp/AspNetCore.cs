@@ -96,18 +96,18 @@ namespace Volo.Abp.Autofac
     {
         private readonly IInvocationProceedInfo proceed = invocation.CaptureProceedInfo();
 
-        public object[] Arguments => invocation.Arguments;
-        public IReadOnlyDictionary<string, object> ArgumentsDictionary =>
+        public object?[] Arguments => invocation.Arguments;
+        public IReadOnlyDictionary<string, object?> ArgumentsDictionary =>
             Method.GetParameters().Select((parameter, i) => (parameter.Name!, invocation.Arguments[i])).ToDictionary();
-        public Type[] GenericArguments => invocation.GenericArguments;
-        public object TargetObject => invocation.InvocationTarget;
+        public Type[] GenericArguments => invocation.GenericArguments ?? [];
+        public object TargetObject => invocation.InvocationTarget ?? invocation.Proxy;
         public MethodInfo Method => invocation.MethodInvocationTarget ?? invocation.Method;
         public object ReturnValue { get; set; } = null!;
 
         public async Task ProceedAsync()
         {
             proceed.Invoke();
-            ReturnValue = invocation.ReturnValue;
+            ReturnValue = invocation.ReturnValue!;
             if (ReturnValue is Task task)
             {
                 await task;

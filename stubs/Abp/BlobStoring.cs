@@ -89,8 +89,6 @@ namespace Volo.Abp.BlobStoring
     public interface IBlobContainer
     {
         Task SaveAsync(string name, Stream stream, bool overrideExisting = false, CancellationToken cancellationToken = default);
-        Task<bool> DeleteAsync(string name, CancellationToken cancellationToken = default);
-        Task<bool> ExistsAsync(string name, CancellationToken cancellationToken = default);
         Task<Stream?> GetOrNullAsync(string name, CancellationToken cancellationToken = default);
     }
 
@@ -107,14 +105,11 @@ namespace Volo.Abp.BlobStoring
 
         private string ContainerName => naming.NormalizeContainerName(configuration, Name);
 
-        private BlobProviderArgs Args(string name, CancellationToken token) => new(ContainerName, configuration, name, token);
-
         public Task SaveAsync(string name, Stream stream, bool overrideExisting = false, CancellationToken cancellationToken = default) =>
             Provider.SaveAsync(new BlobProviderSaveArgs(ContainerName, configuration, name, stream, overrideExisting, cancellationToken));
 
-        public Task<bool> DeleteAsync(string name, CancellationToken cancellationToken = default) => Provider.DeleteAsync(Args(name, cancellationToken));
-        public Task<bool> ExistsAsync(string name, CancellationToken cancellationToken = default) => Provider.ExistsAsync(Args(name, cancellationToken));
-        public Task<Stream?> GetOrNullAsync(string name, CancellationToken cancellationToken = default) => Provider.GetOrNullAsync(Args(name, cancellationToken));
+        public Task<Stream?> GetOrNullAsync(string name, CancellationToken cancellationToken = default) =>
+            Provider.GetOrNullAsync(new BlobProviderArgs(ContainerName, configuration, name, cancellationToken));
     }
 }
 
@@ -161,11 +156,6 @@ namespace Volo.Abp.BlobStoring.Minio
     public interface IMinioBlobNameCalculator
     {
         string Calculate(BlobProviderArgs args);
-    }
-
-    public class DefaultMinioBlobNameCalculator : IMinioBlobNameCalculator
-    {
-        public string Calculate(BlobProviderArgs args) => args.BlobName;
     }
 
     /// <summary>Saves, gets, checks and deletes objects through the client; creates the bucket when allowed.</summary>
@@ -233,9 +223,5 @@ namespace Volo.Abp.BlobStoring.Minio
         }
     }
 
-    public class AbpBlobStoringMinioModule : AbpModule
-    {
-        public override void ConfigureServices(ServiceConfigurationContext context) =>
-            context.Services.AddTransient<IMinioBlobNameCalculator, DefaultMinioBlobNameCalculator>();
-    }
+    public class AbpBlobStoringMinioModule : AbpModule;
 }
