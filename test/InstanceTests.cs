@@ -5,6 +5,7 @@ using System.Text.Json;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using StackExchange.Redis;
+using Welrivel.Fingate.Modules;
 
 namespace Welrivel.Fingate.ModuleHost.Tests;
 
@@ -14,9 +15,13 @@ public class InstanceTests(Fixture fixture) : IClassFixture<Fixture>
     private const string Warning = "This module host's Redis user can reach Core's keys.";
 
     [Fact]
-    public async Task A_heartbeat_rescores_this_instance_prunes_expired_ones_and_keeps_the_set_for_twice_the_expiry()
+    public async Task Heartbeats_rescore_this_instance_every_interval_prune_expired_ones_and_keep_the_set_for_twice_the_expiry()
     {
         var redis = (await ConnectionMultiplexer.ConnectAsync("127.0.0.1:6379")).GetDatabase();
+        var start = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        await Task.Delay(FinGateInstances.HeartbeatInterval + TimeSpan.FromSeconds(1));
+        Assert.NotEmpty(await redis.SortedSetRangeByScoreAsync(Instances, start + 1));
+
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         await redis.SortedSetAddAsync(Instances, [new("expired", now - 31), new("alive", now - 29)]);
         await fixture.Host.Services.GetRequiredService<ModuleHostInstanceRegistration>().HeartbeatAsync();
