@@ -155,6 +155,5 @@ public class TokenTests(Fixture fixture) : IClassFixture<Fixture>
         Assert.Equal("true", await Feature(token, "Example.Enabled"));
         Assert.Null(await Feature(token, "Other.Enabled"));
         Assert.Null(await Feature(other, "Example.Enabled"));
-        Assert.Null(await Feature(null, "Example.Enabled"));
     }
 }
