@@ -68,17 +68,17 @@ public class FinGateModuleHostModule : AbpModule
     public override void ConfigureServices(ServiceConfigurationContext context)
     {
         var configuration = context.Services.GetConfiguration();
-        context.Services.Configure<ModuleHostOptions>(configuration.GetSection("ModuleHost"));
+        context.Services.Configure<ModuleHostOptions>(configuration.GetSection(ModuleHostOptions.Section));
         context.Services.AddOptions<HostOptions>()
             .Configure<IOptions<ModuleHostOptions>>((host, options) => host.ShutdownTimeout = options.Value.ShutdownTimeout);
         context.Services.AddHttpClient("FinGate.ModuleHost.CoreJwks", client => client.Timeout = TimeSpan.FromSeconds(10));
-        context.Services.AddAuthentication("FinGateModuleToken")
-            .AddScheme<AuthenticationSchemeOptions, ModuleTokenAuthenticationHandler>("FinGateModuleToken", _ => { });
+        context.Services.AddAuthentication(ModuleTokenAuthenticationHandler.SchemeName)
+            .AddScheme<AuthenticationSchemeOptions, ModuleTokenAuthenticationHandler>(ModuleTokenAuthenticationHandler.SchemeName, _ => { });
         // Policy "FinGate.System" accepts only module tokens that carry claim fingate.system with
         // value "true".
         context.Services.AddAuthorization(options => options.AddPolicy("FinGate.System", policy => policy
-            .AddAuthenticationSchemes("FinGateModuleToken")
-            .RequireClaim("fingate.system", "true")));
+            .AddAuthenticationSchemes(ModuleTokenAuthenticationHandler.SchemeName)
+            .RequireClaim(ModuleTokenClaimTypes.System, "true")));
         Configure<AbpTenantResolveOptions>(options =>
         {
             // Clearing every resolver and the fallback leaves no tenant coming from headers,
@@ -230,9 +230,7 @@ public class FinGateModuleHostModule : AbpModule
         {
             if (!await services.GetRequiredService<ModuleHostRedisIsolation>().IsIsolatedAsync())
             {
-                logger.LogWarning(
-                    "This module host's Redis user can reach Core's keys. " +
-                    "Give each service its own Redis user, limited to its own names.");
+                logger.LogWarning(ModuleHostRedisIsolation.Warning);
             }
         }
         catch (Exception e)

@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Welrivel.Fingate.ModuleHost.Authentication;
 using Microsoft.AspNetCore.Http;
 using Volo.Abp.MultiTenancy;
 using Volo.Abp.Security.Claims;
@@ -22,7 +23,7 @@ public sealed class ModuleTokenTenantMiddleware(RequestDelegate next)
         // Only a principal authenticated as a module token yields a tenant; any other
         // authentication type, including service tokens, leaves the id null and the request on the
         // host.
-        var tenantId = context.User.Identity?.AuthenticationType == "FinGateModuleToken"
+        var tenantId = context.User.Identity?.AuthenticationType == ModuleTokenAuthenticationHandler.SchemeName
             ? context.User.FindFirst(AbpClaimTypes.TenantId)?.Value
             : null;
 

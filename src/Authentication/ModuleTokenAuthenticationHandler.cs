@@ -107,10 +107,10 @@ public sealed class ModuleTokenAuthenticationHandler : AuthenticationHandler<Aut
                 if (token.TryGetPayloadValue<string>("step_up_acr", out var acr) && !string.IsNullOrEmpty(acr)
                     && token.TryGetPayloadValue<long>("step_up_max_age", out var maxAge))
                 {
-                    identity.AddClaim(new Claim("fingate.step_up_level", acr));
-                    identity.AddClaim(new Claim("fingate.step_up_max_age", maxAge.ToString(CultureInfo.InvariantCulture)));
+                    identity.AddClaim(new Claim(ModuleTokenClaimTypes.StepUpLevel, acr));
+                    identity.AddClaim(new Claim(ModuleTokenClaimTypes.StepUpMaxAge, maxAge.ToString(CultureInfo.InvariantCulture)));
                     if (token.TryGetPayloadValue<long>("step_up_until", out var until))
-                        identity.AddClaim(new Claim("fingate.step_up_until", until.ToString(CultureInfo.InvariantCulture)));
+                        identity.AddClaim(new Claim(ModuleTokenClaimTypes.StepUpUntil, until.ToString(CultureInfo.InvariantCulture)));
                 }
                 break;
             case "integration" when Guid.TryParseExact(token.Subject, "D", out _):
@@ -127,7 +127,7 @@ public sealed class ModuleTokenAuthenticationHandler : AuthenticationHandler<Aut
             // System and session subjects must carry an empty permission list; with any
             // permissions they fall to the default case and are rejected.
             case "system" when permissions.Length == 0:
-                identity.AddClaim(new Claim("fingate.system", "true"));
+                identity.AddClaim(new Claim(ModuleTokenClaimTypes.System, "true"));
                 break;
             case "session" when permissions.Length == 0 && module.HasSessionApi:
                 // The session expiry is checked against the current clock with no skew, separately
@@ -145,7 +145,7 @@ public sealed class ModuleTokenAuthenticationHandler : AuthenticationHandler<Aut
                 return null;
         }
         // These claims are added only after the subject-type switch has accepted the token.
-        identity.AddClaim(new Claim("fingate.subject_type", subjectType));
+        identity.AddClaim(new Claim(ModuleTokenClaimTypes.SubjectType, subjectType));
         identity.AddClaim(new Claim(AbpClaimTypes.TenantId, tenantId.ToString("D")));
         // A malformed admission value is dropped silently instead of rejecting the token.
         if (token.TryGetPayloadValue<string>("admission", out var admission) && Guid.TryParseExact(admission, "D", out _))
@@ -156,7 +156,7 @@ public sealed class ModuleTokenAuthenticationHandler : AuthenticationHandler<Aut
             // not just that entry; for example, module "Pay" accepts "Pay.Read" but not
             // "Payroll.Read".
             if (!permission.StartsWith(module.Name + ".", StringComparison.Ordinal)) return null;
-            identity.AddClaim(new Claim("fingate.module_permission", permission));
+            identity.AddClaim(new Claim(ModuleTokenClaimTypes.Permission, permission));
         }
         return new ClaimsPrincipal(identity);
     }

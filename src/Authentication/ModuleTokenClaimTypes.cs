@@ -1,8 +1,7 @@
 namespace Welrivel.Fingate.ModuleHost.Authentication;
 
 /// <summary>
-/// These values must match the claim strings written by ModuleTokenAuthenticationHandler.Map, which
-/// uses literals rather than these constants.
+/// The claim types ModuleTokenAuthenticationHandler.Map writes.
 /// </summary>
 public static class ModuleTokenClaimTypes
 {

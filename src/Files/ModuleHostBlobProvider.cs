@@ -54,7 +54,7 @@ public sealed class ModuleHostBlobNameCalculator : IMinioBlobNameCalculator
             || name.Split('/').Any(segment => segment is "" or "." or ".."))
         {
             throw new Volo.Abp.Validation.AbpValidationException(
-                $"The file name is not valid.",
+                "The file name is not valid.",
                 [new System.ComponentModel.DataAnnotations.ValidationResult(
                     $"A file name has at most {MaxNameBytes} bytes in segments separated by '/', none of them empty, " +
                     "'.' or '..', and no '\\' or control characters.",
