@@ -71,7 +71,7 @@ public class FinGateModuleHostModule : AbpModule
         context.Services.Configure<ModuleHostOptions>(configuration.GetSection(ModuleHostOptions.Section));
         context.Services.AddOptions<HostOptions>()
             .Configure<IOptions<ModuleHostOptions>>((host, options) => host.ShutdownTimeout = options.Value.ShutdownTimeout);
-        context.Services.AddHttpClient("FinGate.ModuleHost.CoreJwks", client => client.Timeout = TimeSpan.FromSeconds(10));
+        context.Services.AddHttpClient(CoreJwksCache.HttpClientName, client => client.Timeout = TimeSpan.FromSeconds(10));
         context.Services.AddAuthentication(ModuleTokenAuthenticationHandler.SchemeName)
             .AddScheme<AuthenticationSchemeOptions, ModuleTokenAuthenticationHandler>(ModuleTokenAuthenticationHandler.SchemeName, _ => { });
         // Policy "FinGate.System" accepts only module tokens that carry claim fingate.system with

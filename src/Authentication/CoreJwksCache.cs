@@ -18,6 +18,9 @@ namespace Welrivel.Fingate.ModuleHost.Authentication;
 /// </summary>
 public sealed class CoreJwksCache : ISingletonDependency
 {
+    /// <summary>The named HTTP client the set is fetched with.</summary>
+    public const string HttpClientName = "FinGate.ModuleHost.CoreJwks";
+
     private readonly IHttpClientFactory _clients;
     private readonly IOptions<ModuleHostOptions> _options;
     private readonly ILogger<CoreJwksCache> _logger;
@@ -73,7 +76,7 @@ public sealed class CoreJwksCache : ISingletonDependency
         _lastFetch = DateTimeOffset.UtcNow;
         try
         {
-            var json = await _clients.CreateClient("FinGate.ModuleHost.CoreJwks")
+            var json = await _clients.CreateClient(HttpClientName)
                 .GetStringAsync(new Uri(_options.Value.CoreUri, "/.well-known/jwks.json"), cancellationToken);
             _keys = new JsonWebKeySet(json).Keys
                 .Where(key => !string.IsNullOrEmpty(key.Kid))
